@@ -47,7 +47,7 @@ namespace Transparencia.Exportacao
                 table.SetWidths(columnsWidth);
             }
 
-            var smallFont = new Font(Font.FontFamily.TIMES_ROMAN, 6f, Font.NORMAL);
+            var smallFont = new Font(Font.TIMES_ROMAN, 6f, Font.NORMAL);
 
             foreach (var dataRow in dataRows)
             {
