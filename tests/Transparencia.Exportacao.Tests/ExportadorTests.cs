@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using iTextSharp.text.pdf;
 using Xunit;
 
@@ -75,6 +76,74 @@ namespace Transparencia.Exportacao.Tests
 
             Assert.StartsWith("relatorio-", Path.GetFileName(path));
             AssertLandscapePages(path, 1);
+        }
+
+        private const string Tabelas = "<table><tr><th>Ano</th><th>Valor</th></tr><tr><td> 2024 </td><td>10,5</td></tr></table>"
+            + "<table><tr><td>2025</td><td>20</td></tr></table>";
+
+        private static readonly string[] LinhasDasTabelas = { "Ano;Valor", "2024;10,5", "2025;20" };
+
+        [Fact]
+        public void SalvarHtmlEmCSV_WritesOneLineARowWithTheCellsSplitBySemicolons()
+        {
+            var path = exportador.SalvarHtmlEmCSV(Tabelas, "relatorio", caminho);
+
+            Assert.StartsWith("relatorio-", Path.GetFileName(path));
+            Assert.EndsWith(".csv", path);
+            Assert.Equal(LinhasDasTabelas, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void SalvarHtmlEmODT_WritesTheSameTextAsOdt()
+        {
+            var path = exportador.SalvarHtmlEmODT(Tabelas, "relatorio", caminho);
+
+            Assert.EndsWith(".odt", path);
+            Assert.Equal(LinhasDasTabelas, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void SalvarHtmlEmODS_WritesTheSameTextAsOds()
+        {
+            var path = exportador.SalvarHtmlEmODS(Tabelas, "relatorio", caminho);
+
+            Assert.EndsWith(".ods", path);
+            Assert.Equal(LinhasDasTabelas, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void SalvarHtmlEmCSV_CleansEachCell()
+        {
+            var path = exportador.SalvarHtmlEmCSV(
+                "<table class=\"t\"><tr><td style=\"x\">\u201COl\u00E1\u201D&nbsp;\u2013 \u2022 \u2018x\u2019 \u0192 a\tb</td>"
+                + "<td><a href=\"http://x\">link</a><img src=\"i.png\"></td></tr></table>",
+                "relatorio", caminho);
+
+            Assert.Equal(new[] { "'Ol\u00E1'- - 'x' f ab;link" }, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void SalvarHtmlEmCSV_OnContentNotWellFormedWritesErroLogAndRethrows()
+        {
+            var arquivoTemp = ArquivoTemp("<tr><td>a<b></td></tr>");
+
+            Assert.Throws<XmlException>(() =>
+                exportador.SalvarHtmlEmCSV($"<table arquivotemp=\"{arquivoTemp}\"></table>", "relatorio", caminho));
+
+            Assert.Contains("XmlException", File.ReadAllText(Path.Combine(caminho, "erro.log")));
+        }
+
+        [Fact]
+        public void SalvarHtmlEmODS_OnContentNotWellFormedWritesAnErrlogAndReturnsError()
+        {
+            var nomeArquivo = Guid.NewGuid().ToString("N");
+
+            var result = exportador.SalvarHtmlEmODS(
+                $"<table arquivotemp=\"{ArquivoTemp("<tr><td>a<b></td></tr>")}\"></table>", nomeArquivo, caminho);
+
+            Assert.Equal("error", result);
+            var errlog = Assert.Single(Directory.GetFiles(Directory.GetCurrentDirectory(), nomeArquivo + "*.Errlog"));
+            File.Delete(errlog);
         }
 
         [Fact]
