@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 namespace Transparencia.Exportacao
 {
@@ -20,7 +21,7 @@ namespace Transparencia.Exportacao
         public string Exportar(string title, string data, string filePath)
         {
             IWorkbook wb = new XSSFWorkbook();
-            ISheet ws = wb.CreateSheet(title);
+            ISheet ws = wb.CreateSheet(WorkbookUtil.CreateSafeSheetName(title));
 
             ICell cell = ws.CreateRow(0).CreateCell(0); 
             cell.SetCellValue(title); 

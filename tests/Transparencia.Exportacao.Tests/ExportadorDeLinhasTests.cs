@@ -67,5 +67,18 @@ namespace Transparencia.Exportacao.Tests
                 Assert.Equal(3, sheet.LastRowNum);
             }
         }
+
+        [Fact]
+        public void ExportadorXLSX_TakesATitleThatIsNoSheetName()
+        {
+            const string title = "Despesas da Secretaria de Saude: 2024/2025";
+
+            var path = new ExportadorXLSX().Exportar(title, Dados, NovoPrefixo());
+
+            using (var stream = File.OpenRead(path))
+            {
+                Assert.Equal(title, new XSSFWorkbook(stream).GetSheetAt(0).GetRow(0).GetCell(0).StringCellValue);
+            }
+        }
     }
 }
