@@ -23,44 +23,46 @@ namespace Transparencia.Exportacao
         {
             string strPath = filePath + Path.GetRandomFileName() + ".pdf";
 
-            var fileStream = File.Create(strPath);
-            
-            var document = new Document(PageSize.A4.Rotate(),25,25,30,30);
-            
-            var writer = PdfWriter.GetInstance(document, fileStream);
-
-            document.Open();
-
-            document.Add(new Paragraph(title));
-            document.Add(new Paragraph("\n\n"));
-            
-            var dataRows = data.Split('#');
-            var dataColuums = dataRows[0].Split(';');
-
-            var table = new PdfPTable(dataColuums.Length)
+            using (var fileStream = File.Create(strPath))
             {
-                WidthPercentage = 100
-            };
+            
+                var document = new Document(PageSize.A4.Rotate(),25,25,30,30);
+            
+                var writer = PdfWriter.GetInstance(document, fileStream);
 
-            if (columnsWidth.Length > 0)
-            {
-                table.SetWidths(columnsWidth);
-            }
+                document.Open();
 
-            var smallFont = new Font(Font.TIMES_ROMAN, 6f, Font.NORMAL);
+                document.Add(new Paragraph(title));
+                document.Add(new Paragraph("\n\n"));
+            
+                var dataRows = data.Split('#');
+                var dataColuums = dataRows[0].Split(';');
 
-            foreach (var dataRow in dataRows)
-            {
-                foreach(var dataColuum in dataRow.Split(';'))
+                var table = new PdfPTable(dataColuums.Length)
                 {
-                    table.AddCell(new PdfPCell(new Phrase(dataColuum, smallFont)));
-                }    
-            }
+                    WidthPercentage = 100
+                };
 
-            document.Add(table);
-            document.Close();
-            writer.Close();
-            fileStream.Close();
+                if (columnsWidth.Length > 0)
+                {
+                    table.SetWidths(columnsWidth);
+                }
+
+                var smallFont = new Font(Font.TIMES_ROMAN, 6f, Font.NORMAL);
+
+                foreach (var dataRow in dataRows)
+                {
+                    foreach(var dataColuum in dataRow.Split(';'))
+                    {
+                        table.AddCell(new PdfPCell(new Phrase(dataColuum, smallFont)));
+                    }    
+                }
+
+                document.Add(table);
+                document.Close();
+                writer.Close();
+                fileStream.Close();
+            }
             return strPath;
         }
     }
