@@ -72,7 +72,7 @@ namespace Transparencia.Exportacao
                     
                     if (node == null)
                     {
-                        trDataStringArray = o.SelectNodes("tr").Select(x => x.OuterHtml).ToArray();
+                        trDataStringArray = o.SelectNodes("tr|*/tr").Select(x => x.OuterHtml).ToArray();
                     }
                     else
                     {
@@ -156,7 +156,7 @@ namespace Transparencia.Exportacao
                         
                         if (node == null)
                         {
-                            trDataStringArray = o.SelectNodes("tr").Select(x => x.OuterHtml).ToArray();
+                            trDataStringArray = o.SelectNodes("tr|*/tr").Select(x => x.OuterHtml).ToArray();
                         }
                         else
                         {
@@ -191,11 +191,14 @@ namespace Transparencia.Exportacao
 
                                 document.SetPageSize(iTextSharp.text.PageSize.A4.Rotate());
                                
-                                document.NewPage();
-                                
-                                var page = writer.GetImportedPage(reader, 1);
-                                
-                                pageContent.AddTemplate(page, 0, 0);
+                                for (var pagina = 1; pagina <= reader.NumberOfPages; pagina++)
+                                {
+                                    document.NewPage();
+
+                                    var page = writer.GetImportedPage(reader, pagina);
+
+                                    pageContent.AddTemplate(page, 0, 0);
+                                }
                                 
                                 writer.FreeReader(reader); //free reader
                                 
@@ -387,7 +390,7 @@ namespace Transparencia.Exportacao
             }
             catch (Exception ex)
             {
-                File.WriteAllText($"{nomeArquivo}{Path.GetRandomFileName()}.Errlog",
+                File.WriteAllText(Path.Combine(caminho, $"{nomeArquivo}{Path.GetRandomFileName()}.Errlog"),
                     ex.Message + "\n ---------- \n" + ex.StackTrace);
                 return "error";
             }
@@ -446,7 +449,7 @@ namespace Transparencia.Exportacao
             }
             catch (Exception ex)
             {
-                File.WriteAllText($"{nomeArquivo}{Path.GetRandomFileName()}.Errlog",
+                File.WriteAllText(Path.Combine(caminho, $"{nomeArquivo}{Path.GetRandomFileName()}.Errlog"),
                     ex.Message + "\n ---------- \n" + ex.StackTrace);
                 return "error";
             }
@@ -487,9 +490,10 @@ namespace Transparencia.Exportacao
 
             var compiledTransform = new XslCompiledTransform();
 
-            var resourceStreamForCsvTransform = assembly.GetManifestResourceStream("Transparencia.Exportacao.csvTransform.xslt");
-
-            compiledTransform.Load(XmlReader.Create(resourceStreamForCsvTransform));
+            using (var resourceStreamForCsvTransform = assembly.GetManifestResourceStream("Transparencia.Exportacao.csvTransform.xslt"))
+            {
+                compiledTransform.Load(XmlReader.Create(resourceStreamForCsvTransform));
+            }
             return compiledTransform;
         }
 
@@ -522,7 +526,7 @@ namespace Transparencia.Exportacao
             htmlEncode = Regex.Replace(htmlEncode, @"<div[^>]*>", @"<div>");
             htmlEncode = Regex.Replace(htmlEncode, @"<td[^>]*>", @"<td>");
             htmlEncode = Regex.Replace(htmlEncode, @"<tr[^>]*>", @"<tr>");
-            htmlEncode = Regex.Replace(htmlEncode, @"<th[^>]*>", @"<th>");
+            htmlEncode = Regex.Replace(htmlEncode, @"<th\b[^>]*>", @"<th>");
             htmlEncode = Regex.Replace(htmlEncode, @"<table[^>]*>", @"<table>");
             return htmlEncode;
         }
@@ -532,7 +536,7 @@ namespace Transparencia.Exportacao
             conteudo = Regex.Replace(conteudo, @"<img[^>]*/>", string.Empty);
             conteudo = Regex.Replace(conteudo, @"<img[^>]*>", string.Empty);
             conteudo = Regex.Replace(conteudo, @"<a[^>]*>", @"<a>");
-            conteudo = Regex.Replace(conteudo, @"&(?!n)", @"&amp;");
+            conteudo = Regex.Replace(conteudo, @"&(?!n|(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", @"&amp;");
             conteudo = Regex.Replace(conteudo, @"&nbsp;", string.Empty);
             return conteudo;
         }

@@ -60,25 +60,27 @@ namespace Transparencia.Exportacao.Tests
                 File.ReadAllText(path));
         }
 
+        private static readonly string TabelasComESemSecao = "<table>" + Linhas(1) + "</table><table><tbody>" + Linhas(2) + "</tbody></table>";
+
         [Fact]
         public void SalvarHtmlEmPDF_WritesALandscapePdf()
         {
-            var path = exportador.SalvarHtmlEmPDF("<table>" + Linhas(3) + "</table>", "relatorio", caminho);
+            var path = exportador.SalvarHtmlEmPDF(TabelasComESemSecao, "relatorio", caminho);
 
             Assert.StartsWith("relatorio-", Path.GetFileName(path));
-            AssertLandscapePages(path, 1);
+            AssertLandscapePages(path, 2);
         }
 
         [Fact]
         public void SalvarHtmlEmPDFFile_WritesALandscapePdf()
         {
-            var path = exportador.SalvarHtmlEmPDFFile("<table>" + Linhas(3) + "</table>", "relatorio", caminho);
+            var path = exportador.SalvarHtmlEmPDFFile(TabelasComESemSecao, "relatorio", caminho);
 
             Assert.StartsWith("relatorio-", Path.GetFileName(path));
             AssertLandscapePages(path, 1);
         }
 
-        private const string Tabelas = "<table><tr><th>Ano</th><th>Valor</th></tr><tr><td> 2024 </td><td>10,5</td></tr></table>"
+        private const string Tabelas = "<table><thead class=\"h\"><tr><th>Ano</th><th>Valor</th></tr></thead><tbody><tr><td> 2024 </td><td>10,5</td></tr></tbody></table>"
             + "<table><tr><td>2025</td><td>20</td></tr></table>";
 
         private static readonly string[] LinhasDasTabelas = { "Ano;Valor", "2024;10,5", "2025;20" };
@@ -116,10 +118,10 @@ namespace Transparencia.Exportacao.Tests
         {
             var path = exportador.SalvarHtmlEmCSV(
                 "<table class=\"t\"><tr><td style=\"x\">\u201COl\u00E1\u201D&nbsp;\u2013 \u2022 \u2018x\u2019 \u0192 a\tb</td>"
-                + "<td><a href=\"http://x\">link</a><img src=\"i.png\"></td></tr></table>",
+                + "<td><a href=\"http://x\">link</a><img src=\"i.png\"></td><td>&lt;5 &amp; &#233;</td></tr></table>",
                 "relatorio", caminho);
 
-            Assert.Equal(new[] { "'Ol\u00E1'- - 'x' f ab;link" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "'Ol\u00E1'- - 'x' f ab;link;<5 & \u00E9" }, File.ReadAllLines(path));
         }
 
         [Fact]
@@ -136,14 +138,11 @@ namespace Transparencia.Exportacao.Tests
         [Fact]
         public void SalvarHtmlEmODS_OnContentNotWellFormedWritesAnErrlogAndReturnsError()
         {
-            var nomeArquivo = Guid.NewGuid().ToString("N");
-
             var result = exportador.SalvarHtmlEmODS(
-                $"<table arquivotemp=\"{ArquivoTemp("<tr><td>a<b></td></tr>")}\"></table>", nomeArquivo, caminho);
+                $"<table arquivotemp=\"{ArquivoTemp("<tr><td>a<b></td></tr>")}\"></table>", "relatorio", caminho);
 
             Assert.Equal("error", result);
-            var errlog = Assert.Single(Directory.GetFiles(Directory.GetCurrentDirectory(), nomeArquivo + "*.Errlog"));
-            File.Delete(errlog);
+            Assert.Single(Directory.GetFiles(caminho, "relatorio*.Errlog"));
         }
 
         [Fact]
@@ -171,12 +170,22 @@ namespace Transparencia.Exportacao.Tests
         public void SalvarHtmlEmPDF_PutsEachPieceOfAtMost45RowsOnAPageOfItsOwn()
         {
             var arquivoTemp = ArquivoTemp(Linhas(46).Replace("</tr>", "</tr>\n"));
+            File.WriteAllText(Path.Combine(caminho, "..", "style.css"), "td { font-size: 8px; }");
 
             var path = exportador.SalvarHtmlEmPDF(
                 $"<table arquivotemp=\"{arquivoTemp}\"></table><table>{Linhas(1)}</table>", "relatorio", caminho);
 
             AssertLandscapePages(path, 3);
             Assert.False(File.Exists(arquivoTemp));
+        }
+
+        [Fact]
+        public void SalvarHtmlEmPDF_KeepsEveryPageOfAPieceTallerThanAPage()
+        {
+            var path = exportador.SalvarHtmlEmPDF(
+                "<table>" + Linhas(2).Replace("<td>", "<td style=\"height: 1000px\">") + "</table>", "relatorio", caminho);
+
+            Assert.True(new PdfReader(path).NumberOfPages > 1);
         }
 
         [Fact]
