@@ -14,9 +14,6 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using NReco.PdfGenerator;
 using PdfDocument = iTextSharp.text.Document;
-using PdfRectangle = iTextSharp.text.Rectangle;
-using Stream = System.IO.Stream;
-using StreamWriter = System.IO.StreamWriter;
 
 
 namespace Transparencia.Exportacao 
@@ -30,7 +27,7 @@ namespace Transparencia.Exportacao
         {
             try
             {
-                var pdfSettings = new PageMargins { Bottom = 10 };
+                var pageMargins = new PageMargins { Bottom = 10 };
 
                 var converter = new HtmlToPdfConverter
                 {
@@ -38,7 +35,7 @@ namespace Transparencia.Exportacao
                     Size = NReco.PdfGenerator.PageSize.A4,
                     TempFilesPath = caminho,
                     PdfToolPath = caminho,
-                    Margins = pdfSettings
+                    Margins = pageMargins
                 };
 
                 var htmlEncode = RemoveUnwantedData(conteudo);
@@ -53,7 +50,7 @@ namespace Transparencia.Exportacao
 
                 doc.LoadHtml(htmlEncode);
 
-                var trDataList = doc.DocumentNode.SelectNodes("table");
+                var tableNodes = doc.DocumentNode.SelectNodes("table");
 
                 var cssContent = this.GetCSSContent(caminho);
 
@@ -65,20 +62,20 @@ namespace Transparencia.Exportacao
                 htmlEncode = string.Empty;
 
                 // Convert each node to a string based on their attributes ArquivoTemp and TR, then add them one at the end
-                foreach (var o in trDataList)
+                foreach (var node in tableNodes)
                 {
                     string[] trDataStringArray;
-                    var node = o.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
+                    var atrArquivoTemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
                     
-                    if (node == null)
+                    if (atrArquivoTemp == null)
                     {
-                        trDataStringArray = o.SelectNodes("tr|*/tr").Select(x => x.OuterHtml).ToArray();
+                        trDataStringArray = node.SelectNodes("tr|*/tr").Select(x => x.OuterHtml).ToArray();
                     }
                     else
                     {
-                        var arquivotemp = node.Value;
+                        var arquivotemp = atrArquivoTemp.Value;
                         
-                        trDataStringArray = System.IO.File.ReadAllLines(arquivotemp, Encoding.Default).ToArray();
+                        trDataStringArray = File.ReadAllLines(arquivotemp, Encoding.Default);
                         
                         File.Delete(arquivotemp);
                     }
@@ -132,15 +129,15 @@ namespace Transparencia.Exportacao
 
                 doc.LoadHtml(htmlEncode);
 
-                var trDataList = doc.DocumentNode.SelectNodes("table");
+                var tableNodes = doc.DocumentNode.SelectNodes("table");
 
                 var cssContent = this.GetCSSContent(caminho);
 
                 //Creates a PDF Document 
-                using (FileStream input = File.Create(filePath))
+                using (FileStream fileStream = File.Create(filePath))
                 {
                     var document = new PdfDocument();
-                    var writer = PdfWriter.GetInstance(document, input);
+                    var writer = PdfWriter.GetInstance(document, fileStream);
                     document.SetPageSize(iTextSharp.text.PageSize.A4.Rotate());
                     document.Open();
 
@@ -148,21 +145,21 @@ namespace Transparencia.Exportacao
                     var pageContent = writer.DirectContent;
 
                     // Convert each node to a string based on their attributes ArquivoTemp and TR, then add them one by one
-                    foreach (var o in trDataList)
+                    foreach (var node in tableNodes)
                     {
                         string[] trDataStringArray;
                         
-                        var node = o.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
+                        var atrArquivoTemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
                         
-                        if (node == null)
+                        if (atrArquivoTemp == null)
                         {
-                            trDataStringArray = o.SelectNodes("tr|*/tr").Select(x => x.OuterHtml).ToArray();
+                            trDataStringArray = node.SelectNodes("tr|*/tr").Select(x => x.OuterHtml).ToArray();
                         }
                         else
                         {
-                            var arquivotemp = node.Value;
+                            var arquivotemp = atrArquivoTemp.Value;
 
-                            trDataStringArray = System.IO.File.ReadAllLines(arquivotemp, Encoding.Default).ToArray();
+                            trDataStringArray = File.ReadAllLines(arquivotemp, Encoding.Default);
 
                             File.Delete(arquivotemp);
                         }
@@ -231,13 +228,13 @@ namespace Transparencia.Exportacao
 
             doc.LoadHtml(conteudo);
 
-            var trDataList = doc.DocumentNode.SelectNodes("table");
+            var tableNodes = doc.DocumentNode.SelectNodes("table");
 
             // Convert each node to a string based on their attributes ArquivoTemp and TR, then add them one by one
-            foreach (var node in trDataList)
+            foreach (var node in tableNodes)
             {
-                var arquivotemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
-                if (arquivotemp == null)
+                var atrArquivoTemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
+                if (atrArquivoTemp == null)
                 {
                     var htmlEncode = node.OuterHtml;
 
@@ -249,7 +246,7 @@ namespace Transparencia.Exportacao
                 }
                 else
                 {
-                    foreach (var textLine in System.IO.File.ReadAllLines(arquivotemp.Value, Encoding.Default))
+                    foreach (var textLine in File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
                     {
                         var htmlEncode = RemoveUnwantedData(textLine);
 
@@ -258,7 +255,7 @@ namespace Transparencia.Exportacao
                         sb.Append(htmlEncode);
                     }
 
-                    File.Delete(arquivotemp.Value);
+                    File.Delete(atrArquivoTemp.Value);
                 }
             }
 
@@ -288,10 +285,10 @@ namespace Transparencia.Exportacao
 
                 doc.LoadHtml(conteudo);
 
-                var trDataList = doc.DocumentNode.SelectNodes("table");
+                var tableNodes = doc.DocumentNode.SelectNodes("table");
 
                 // Convert each node to a string based on their attributes ArquivoTemp and TR, then add them one at the end
-                foreach (var node in trDataList)
+                foreach (var node in tableNodes)
                 {
                     var atrArquivoTemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
                     if (atrArquivoTemp == null)
@@ -302,7 +299,7 @@ namespace Transparencia.Exportacao
                     }
                     else
                     {
-                        foreach (var textLine in System.IO.File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
+                        foreach (var textLine in File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
                         {
                             var htmlEncode = this.FixToCSV(textLine);
 
@@ -345,10 +342,10 @@ namespace Transparencia.Exportacao
 
             doc.LoadHtml(conteudo);
 
-            var trDataList = doc.DocumentNode.SelectNodes("table");
+            var tableNodes = doc.DocumentNode.SelectNodes("table");
 
             // Convert each node to a string based on their attributes ArquivoTemp and TR, then add them one at the end
-            foreach (var node in trDataList)
+            foreach (var node in tableNodes)
             {
                 var atrArquivoTemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
                 if (atrArquivoTemp == null)
@@ -359,7 +356,7 @@ namespace Transparencia.Exportacao
                 }
                 else
                 {
-                    foreach (var textLine in System.IO.File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
+                    foreach (var textLine in File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
                     {
                         var htmlEncode = this.FixToCSV(textLine);
 
@@ -404,10 +401,10 @@ namespace Transparencia.Exportacao
 
             doc.LoadHtml(conteudo);
 
-            var trDataList = doc.DocumentNode.SelectNodes("table");
+            var tableNodes = doc.DocumentNode.SelectNodes("table");
 
             // Convert each node to a string based on their attributes ArquivoTemp and TR, then add them one at the end
-            foreach (var node in trDataList)
+            foreach (var node in tableNodes)
             {
                 var atrArquivoTemp = node.Attributes.FirstOrDefault(x => x.Name == "arquivotemp");
                 if (atrArquivoTemp == null)
@@ -418,7 +415,7 @@ namespace Transparencia.Exportacao
                 }
                 else
                 {
-                    foreach (var textLine in System.IO.File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
+                    foreach (var textLine in File.ReadAllLines(atrArquivoTemp.Value, Encoding.Default))
                     {
                         var htmlEncode = this.FixToCSV(textLine);
 
@@ -477,7 +474,7 @@ namespace Transparencia.Exportacao
 
             htmlEncode = StripAllTags(htmlEncode);
 
-            htmlEncode = CharacterReplacements.Aggregate(htmlEncode, (current, entry) => htmlEncode = current.Replace(entry.Key, entry.Value));
+            htmlEncode = CharacterReplacements.Aggregate(htmlEncode, (current, entry) => current.Replace(entry.Key, entry.Value));
 
             htmlEncode = new string(htmlEncode.Where(c => !char.IsControl(c)).ToArray());
 
