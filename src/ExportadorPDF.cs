@@ -36,9 +36,9 @@ namespace Transparencia.Exportacao
                 document.Add(new Paragraph("\n\n"));
             
                 var dataRows = data.Split('#');
-                var dataColuums = dataRows[0].Split(';');
+                var dataColumns = dataRows[0].Split(';');
 
-                var table = new PdfPTable(dataColuums.Length)
+                var table = new PdfPTable(dataColumns.Length)
                 {
                     WidthPercentage = 100
                 };
@@ -52,9 +52,9 @@ namespace Transparencia.Exportacao
 
                 foreach (var dataRow in dataRows)
                 {
-                    foreach(var dataColuum in dataRow.Split(';'))
+                    foreach(var dataColumn in dataRow.Split(';'))
                     {
-                        table.AddCell(new PdfPCell(new Phrase(dataColuum, smallFont)));
+                        table.AddCell(new PdfPCell(new Phrase(dataColumn, smallFont)));
                     }    
                 }
 

@@ -30,13 +30,13 @@ namespace Transparencia.Exportacao
             
             for(int i = 0; i < dataRows.Length; i++)
             {
-                var dataColuums = dataRows[i].Split(';');
+                var dataColumns = dataRows[i].Split(';');
 
                 IRow row = ws.CreateRow(i + 1); 
 
-                for (int j = 0; j < dataColuums.Length; j++)
+                for (int j = 0; j < dataColumns.Length; j++)
                 {
-                     row.CreateCell(j).SetCellValue(dataColuums[j]);
+                     row.CreateCell(j).SetCellValue(dataColumns[j]);
                 }    
             }
             
